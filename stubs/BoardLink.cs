@@ -147,18 +147,19 @@ namespace PritaRel.Board
         public bool StartAsyncAcquisition(string x_fileName, DaqOptions x_options, Action x_onStop = null)
         {
             UFE_Protocol l_device = Device;
-            byte l_board = l_device.Board;
-            if (!l_device.Usb.HasBoard(l_board))
+            byte l_boardId = l_device.Board;
+            DataTreeArray l_boardDevice = DataTree.Devices.First(d => d.Name == "Board");
+            if (!Send(l_boardDevice.OfType<DataTreeArray>().First(a => a.Name == "DataReadoutParam")) || !Send(l_boardDevice.OfType<DataTreeArray>().First(a => a.Name == "UsbParam")))
                 return false;
             if (GetBoolVariable("Board.UsbParam.StartRequestOnly"))
             {
-                l_device.Usb.Log(l_board, "Acquisition", "StartRequest");
+                l_device.Usb.Log(l_boardId, "Acquisition", "StartRequest");
                 return true;
             }
             if (IsTransferingData)
                 return false;
-            l_device.Usb.Log(l_board, "Acquisition", "Start " + x_fileName);
-            byte[] l_words = l_device.Usb.DataWords(l_board);
+            l_device.Usb.Log(l_boardId, "Acquisition", "Start " + x_fileName);
+            byte[] l_words = l_device.Usb.DataWords(l_boardId);
             FileStream l_file = File.Create(x_fileName);
             m_onStop = x_onStop;
             m_stopRequested = false;

@@ -23,7 +23,7 @@ namespace BelteVia.Lib
         /// Initializer of the LibScripting class
         /// </summary>
         /// <param name="x_link">board libray object link reference (LibBoardLink)</param>
-        public LibScripting(LibBoardLink x_link)
+        public LibScripting(LibBoardLink x_link = null)
         {
             LibBoardLink = x_link;
         }

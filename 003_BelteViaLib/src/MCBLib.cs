@@ -1,9 +1,10 @@
 using System;
 using System.IO.Ports;
 using System.Linq;
+using PritaRel.Board;
 
 namespace BelteVia.Lib {
-    public class MCBLib {
+    public partial class LibBoardLink : BoardLink {
 
         public enum MCBDAQmodes : int {
             NONE = 0x0,

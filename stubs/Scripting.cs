@@ -58,6 +58,9 @@ namespace PritaRel.Scripting
             string l_stateFile = Environment.GetEnvironmentVariable(UFE_USB.StateFileVariable);
             if (!string.IsNullOrEmpty(l_stateFile))
                 l_link.OpenDevice(new UFE_USB(l_stateFile));
+            string l_mcbPort = Environment.GetEnvironmentVariable(McbStandIn.PortVariable);
+            if (!string.IsNullOrEmpty(l_mcbPort))
+                McbStandIn.Start(l_mcbPort);
 
             MethodInfo l_command = x_lib.GetType().GetMethods().FirstOrDefault(m => m.Name == x_args[0] && m.IsDefined(typeof(VisibleFromInterpreterAttribute)));
             if (l_command != null)

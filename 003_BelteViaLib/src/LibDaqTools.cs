@@ -17,6 +17,12 @@ namespace BelteVia.Lib
         /// blocked.
         /// </summary>
         static DaqProcess m_daqToCsv = null;
+        static IUserInput m_userInput = null;
+
+        /// <summary>
+        /// Where the messages and prompts go: the one set here, else the framework's current one.
+        /// </summary>
+        public static IUserInput UserInput { get { return m_userInput ?? PritaRel.Tools.UserInput.Current; } set { m_userInput = value; } }
 
         /// <summary>
         /// Passed to every new DaqProcess, so a change only affects jobs started afterwards.

@@ -149,7 +149,7 @@ namespace BelteViaFrontEnd.App
             // A time difference is built from one channel, so with several selected the user is
             // told and the selection drops to its first channel, which then also names the output
             // file.
-            if (x_edgeType == EdgeType.Edge_DIFF && x_channels.MultiChannel)
+            if (x_edgeType == EdgeType.TimeDiff && x_channels.MultiChannel)
             {
                 LibDaqTools.UserInput.Show($"Impossible to perform TIME DIFF histogram with all channels at a time, channel '{x_channels.Channels[0]}' will be selected", "DAQ to Plot Time Histogram error", MessageSeverity.Error);
                 x_channels.MultiChannel = false;
@@ -227,7 +227,7 @@ namespace BelteViaFrontEnd.App
                 // severity: Critical as an error, Error and Warning as warnings, Info as info.
                 switch (x_severity)
                 {
-                    case DaqProcess.Severity.Critical:
+                    case DaqProcess.Severity.CriticalError:
                         LibDaqTools.UserInput.Show("Processing encountered critical error(s): " + x_message, x_title, MessageSeverity.Error);
                         break;
 
@@ -286,7 +286,7 @@ namespace BelteViaFrontEnd.App
             {
                 switch (x_severity)
                 {
-                    case DaqProcess.Severity.Critical:
+                    case DaqProcess.Severity.CriticalError:
                         LibDaqTools.UserInput.Show("Processing encountered critical error(s): " + x_message, x_title, MessageSeverity.Error);
                         break;
 

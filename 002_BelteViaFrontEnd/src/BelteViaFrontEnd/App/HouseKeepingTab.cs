@@ -117,7 +117,7 @@ namespace BelteViaFrontEnd.App
                 // example, a single board 2 refreshes only column 2.
                 if(l_index>=x_startStop[0] % 8 && l_index<= l_boardMax % 8)
                 {
-                    m_link.Protocol.Board = (byte)(l_index + x_startStop[0]);
+                    m_link.Protocol.Board = (byte)(x_startStop[0] - x_startStop[0] % 8 + l_index);
                     l_sel = true;
                 }
 

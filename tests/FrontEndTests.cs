@@ -1,0 +1,68 @@
+using System.IO;
+using System.Linq;
+using BelteVia.Lib;
+using BelteViaFrontEnd.App;
+using Gtk;
+using PritaRel.Config;
+using PritaRel.Tools;
+using UFE_PritaRel.Protocol;
+using UFE_PritaRel.USB;
+using Xunit;
+
+namespace BelteVia.Tests
+{
+    /// <summary>The front end's housekeeping tab on the board stand-in; needs a display (xvfb-run).</summary>
+    public class FrontEndTests
+    {
+        [Fact]
+        public void Housekeeping_refresh_shows_each_board_in_its_column_and_refuses_bad_ids()
+        {
+            Gtk.Application.Init();
+            string l_state = Path.Combine(Directory.CreateTempSubdirectory("beltevia").FullName, "state.txt");
+            File.WriteAllText(l_state, "2 Board.HouseKeeping.HighVoltage 2000\n3 Board.HouseKeeping.HighVoltage 3000\n4 Board.HouseKeeping.HighVoltage 3500\n");
+            IUserInput l_saved = UserInput.Current;
+            ScriptedUserInput l_input = new ScriptedUserInput();
+            UserInput.Current = l_input;
+            try
+            {
+                LibBoardLink l_link = new LibBoardLink(new DataTreeRoot(BoardDescription.Default), new BoardLibSettings(), x_usb => new Protocol(x_usb));
+                l_link.OpenDevice(new UFE_USB(l_state));
+                HouseKeepingTab l_tab = new HouseKeepingTab(l_link);
+
+                // The tab's widgets, as its constructor packs them: the ID row, then one box per column.
+                Box[] l_rows = l_tab.HKTab.Children.Cast<Box>().ToArray();
+                Widget[] l_controls = l_rows[0].Children.SelectMany(x_box => ((Box)x_box).Children).ToArray();
+                Entry l_start = (Entry)l_controls[1], l_stop = (Entry)l_controls[3];
+                CheckButton l_multi = (CheckButton)l_controls[4];
+                Button l_refresh = (Button)l_controls[5];
+                string HighVoltage(int x_column) => ((Label)((Box)l_rows[1].Children[x_column + 1]).Children[1]).Text;
+
+                l_start.Text = "2";
+                l_refresh.Click();
+                Assert.Equal("40 V", HighVoltage(2));
+                Assert.Equal("?", HighVoltage(4));
+
+                l_multi.Active = true;
+                l_stop.Text = "4";
+                l_refresh.Click();
+                Assert.Equal(new[] { "?", "40 V", "60 V", "70 V" }, new[] { 1, 2, 3, 4 }.Select(HighVoltage));
+                Assert.Equal((byte)2, l_link.Protocol.Board);
+
+                l_start.Text = "5";
+                l_refresh.Click();
+                l_start.Text = "0";
+                l_stop.Text = "6";
+                l_refresh.Click();
+                l_start.Text = "x";
+                l_refresh.Click();
+                Assert.Equal(new[] { "Error : Board ID start > Board ID stop",
+                    "Error : Number of boards to be refreshed are greater than MCR capability (6 max.)",
+                    "Error : Format of 'Board ID start' is not an integer" }, l_input.Messages);
+            }
+            finally
+            {
+                UserInput.Current = l_saved;
+            }
+        }
+    }
+}

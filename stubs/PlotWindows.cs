@@ -21,6 +21,11 @@ namespace PritaRel.Graphics
             Add(new Label("BelteVia is starting..."));
             ShowAll();
         }
+
+        /// <summary>GtkSharp re-wraps a native window through this when its managed wrapper was collected.</summary>
+        protected StartWindow(IntPtr x_raw) : base(x_raw)
+        {
+        }
     }
 
     /// <summary>A window drawing a Plot, with its message below; x_onClose runs when it closes.</summary>
@@ -30,13 +35,14 @@ namespace PritaRel.Graphics
 
         readonly Plot m_plot;
         readonly AmplHistoPlot.Color[] m_colors;
-        readonly DrawingArea m_area = new DrawingArea();
+        readonly DrawingArea m_area;
         bool m_closed;
 
         public PlotWindow(Plot x_plot, IUserInput x_userInput, object x_parent, string x_message, AmplHistoPlot.Color[] x_colors, Action x_onClose, bool x_modal) : base(x_plot.PlotType + " - " + x_plot.FileName)
         {
             m_plot = x_plot;
             m_colors = x_colors;
+            m_area = new DrawingArea();
             Modal = x_modal;
             SetDefaultSize(700, 450);
             m_area.Drawn += (o, args) => draw(args.Cr);
@@ -52,6 +58,11 @@ namespace PritaRel.Graphics
                 x_onClose?.Invoke();
             };
             ShowAll();
+        }
+
+        /// <summary>GtkSharp re-wraps a native window through this when its managed wrapper was collected.</summary>
+        protected PlotWindow(IntPtr x_raw) : base(x_raw)
+        {
         }
 
         /// <summary>Redraws from any thread, with the Y scale fitted to the data when asked.</summary>
@@ -122,6 +133,10 @@ namespace PritaRel.Graphics
     {
         public HistogramPlotWindow(AmplHistoPlot x_plot, IUserInput x_userInput, object x_parent, string x_message, AmplHistoPlot.Color[] x_colors, Action x_onClose, bool x_modal)
             : base(x_plot, x_userInput, x_parent, x_message, x_colors, x_onClose, x_modal)
+        {
+        }
+
+        protected HistogramPlotWindow(IntPtr x_raw) : base(x_raw)
         {
         }
 

@@ -161,6 +161,7 @@ namespace BelteVia.Lib
             // changed and the error counter is not reset.
             m_link.MainThread.RunOnMainThread(delegate ()
             {
+                m_link.SetBoardId(x_id);
                 Boolean lockStatus = m_link.GetBoolVariable("Board.StatusParam.ExtClkSelLocked");
                 if (!lockStatus) throw new System.ArgumentException(string.Format("CHECK FAILED : SYNC, ERROR with ExtClkSelLocked on SLOT{0} !", x_id));
                 lockStatus = m_link.GetBoolVariable("Board.StatusParam.GtrigSynchronized");

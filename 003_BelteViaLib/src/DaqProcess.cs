@@ -121,6 +121,7 @@ namespace BelteVia.Lib
                 l_csv.WriteLine(l_row);
                 Array.Fill(l_hg, -1);
                 Array.Fill(l_lg, -1);
+                l_event = false;
             };
             Array.Fill(l_hg, -1);
             Array.Fill(l_lg, -1);
@@ -139,7 +140,10 @@ namespace BelteVia.Lib
                     l_event = true;
                 }
                 else if (l_type == WordType.Spill)
+                {
+                    l_writeRow();
                     l_spill = l_value;
+                }
                 else if ((l_type == WordType.HgAmpl || l_type == WordType.LgAmpl) && checkChannel(x_index, l_channel))
                 {
                     (l_type == WordType.HgAmpl ? l_hg : l_lg)[l_channel] = l_value;
@@ -400,7 +404,7 @@ namespace BelteVia.Lib
                     using (BinaryReader l_reader = new BinaryReader(new BufferedStream(File.OpenRead(x_filenameIn), 1 << 16)))
                     {
                         ulong l_available = (ulong)l_reader.BaseStream.Length / 4;
-                        ulong l_start = Math.Min(x_startingWord, l_available);
+                        ulong l_start = x_nbWordToRead == 0 ? 0 : Math.Min(x_startingWord, l_available);
                         m_wordsTotal = l_available - l_start;
                         if (x_nbWordToRead != 0)
                             m_wordsTotal = Math.Min(m_wordsTotal, x_nbWordToRead);

@@ -97,9 +97,7 @@ namespace BelteVia.Lib
         public bool MCBReadout(SerialPort x_port, bool x_readoutEn, bool x_greset, bool x_resetInternalSpillCnt = false, bool x_verbose = true)
         {
             if (LibBoardLink == null) throw new NullReferenceException("Null reference Exception passed on LibBoardLink");
-            // x_resetInternalSpillCnt is not passed to LibBoardLink. It only changes the message
-            // printed below.
-            bool l_return = LibBoardLink.MCBReadout(x_port, x_readoutEn, x_greset);
+            bool l_return = LibBoardLink.MCBReadout(x_port, x_readoutEn, x_greset, x_resetInternalSpillCnt);
             if (x_verbose)
             {
                 if (l_return)

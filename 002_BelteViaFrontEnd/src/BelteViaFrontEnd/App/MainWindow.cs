@@ -126,9 +126,11 @@ namespace BelteViaFrontEnd.App
             string l_file = null;
             if (!DaqTools.MonitoringOn)
             {
+                l_file = chooseFile("DAQ file for monitoring", FileChooserAction.Save);
+                if (l_file == null)
+                    return;
                 m_link.StopAcquisition();
                 m_link.DaqWriter.ReadAll();
-                l_file = chooseFile("DAQ file for monitoring", FileChooserAction.Save) ?? System.IO.Path.GetTempFileName();
                 if (!m_link.StartAsyncAcquisition(l_file, DaqOptions.MONITORED))
                     throw new Exception("The acquisition could not be started");
             }

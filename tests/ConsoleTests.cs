@@ -15,7 +15,7 @@ namespace BelteVia.Tests
         public const string State =
             "0 Board.StatusParam.ExtClkSelLocked 1\n0 Board.StatusParam.GtrigSynchronized 1\n0 Board.StatusParam.GtxRxSynchronized 1\n" +
             "0 Board.HouseKeeping.HighVoltage 2800\n0 Board.HouseKeeping.Temperature 400\n0 Board.HouseKeeping.BoardCurrent 250\n" +
-            "0 Board.ErrorCounters.Gtrig 2\n0 data 10000001 20000005 30100123 40100045\n" +
+            "0 Board.ErrorCounters.Gtrig 2\n0 data 20000005 10000001 30100123 40100045\n" +
             "1 Board.StatusParam.ExtClkSelLocked 1\n1 Board.StatusParam.GtrigSynchronized 1\n1 Board.StatusParam.GtxRxSynchronized 1\n" +
             "2 Board.StatusParam.ExtClkSelLocked 1\n2 Board.StatusParam.GtrigSynchronized 1\n3 Board.StatusParam.ExtClkSelLocked 1\n";
 
@@ -127,7 +127,7 @@ namespace BelteVia.Tests
             Assert.Contains("board 1 FPGA.GlobalControl.L1HoldHG_Delay=12", Log);
             Assert.Contains("board 1 Acquisition=StartRequest", Log);
             Assert.Contains("board 0 Board.DataReadoutParam.MCBReadoutEn=1", Log);
-            Assert.Equal(new uint[] { 0x10000001, 0x20000005, 0x30100123, 0x40100045 },
+            Assert.Equal(new uint[] { 0x20000005, 0x10000001, 0x30100123, 0x40100045 },
                 Enumerable.Range(0, 4).Select(i => BitConverter.ToUInt32(File.ReadAllBytes(l_daq), i * 4)));
         }
     }

@@ -61,13 +61,23 @@ namespace BelteVia.Tests
         [Fact]
         public void DaqToCsv_AddsExtensionAndWritesOneRowPerEvent()
         {
-            string l_daq = Daq("run1.daq", 0x10000001, 0x20000005, 0x30100123, 0x40100045, 0x10000002);
+            string l_daq = Daq("run1.daq", 0x20000005, 0x10000001, 0x30100123, 0x40100045, 0x10000002);
             new LibScripting(null).DaqToCsv(Path.ChangeExtension(l_daq, null));
             string[] l_rows = File.ReadAllLines(Path.Combine(m_dir, "run1.csv"));
             Assert.Equal("Processing completed without errors", Last);
             Assert.Equal(3, l_rows.Length);
             Assert.StartsWith("1;5;;;291;69;", l_rows[1]);
             Assert.StartsWith("2;5;;;;;", l_rows[2]);
+        }
+
+        [Fact]
+        public void DaqToCsv_SpillWordStandsBeforeItsGtrigsAndStartingWordNeedsALimit()
+        {
+            string l_daq = Daq("spills.daq", 0x20000007, 0x10000001, 0x30000064, 0x10000002, 0x300000C8, 0x20000008, 0x10000001, 0x3000012C);
+            new LibScripting(null).DaqToCsv(l_daq, 0, 2);
+            Assert.Equal(new[] { "1;7;100", "2;7;200", "1;8;300" }, File.ReadAllLines(Path.Combine(m_dir, "spills.csv")).Skip(1).Select(r => r.Substring(0, 7)));
+            new LibScripting(null).DaqToCsv(l_daq, 3, 5);
+            Assert.Equal(new[] { "1;8;300" }, File.ReadAllLines(Path.Combine(m_dir, "spills.csv")).Skip(1).Select(r => r.Substring(0, 7)));
         }
 
         [Fact]

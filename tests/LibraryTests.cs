@@ -62,6 +62,7 @@ namespace BelteVia.Tests
             Assert.Equal(new[] { "board 0 Board.DirectParam.HvOn=1", "board 2 Board.DirectParam.HvOn=1" }, Log.Where(l => l.Contains("HvOn")));
             m_chain.ChainSetCheckSyncAndGtx(0, 1);
             m_chain.ChainCheckSyncAndGtx(0, 1);
+            Assert.Equal("CHECK FAILED : ERROR with GtxRxSynchronized on SLOT2 !", Assert.Throws<ArgumentException>(() => m_chain.ChainCheckSyncAndGtx(1, 3)).Message);
             Exception l_error = Assert.Throws<ArgumentException>(() => m_chain.ChainSetCheckSyncAndGtxs("1|2|3"));
             Assert.Equal("CHECK FAILED : ERROR with GtxRxSynchronized on SLOT2 !", l_error.Message);
             Assert.Throws<IndexOutOfRangeException>(() => m_chain.ChainSetHV(1, 7, true));

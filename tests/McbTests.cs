@@ -53,6 +53,8 @@ namespace BelteVia.Tests
             Assert.True(m_standIn.ReadoutEn && m_standIn.GReset);
             Assert.False(m_lib.MCBReadout(l_port, false, false));
             Assert.Equal(1, m_lib.MCBGetSpillNb(l_port));
+            Assert.False(m_lib.MCBReadout(l_port, true, false, true));
+            Assert.Equal(1, m_lib.MCBGetSpillNb(l_port));
         }
 
         [Fact]

@@ -1,9 +1,12 @@
+using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using BelteVia.Lib;
 using BelteViaFrontEnd.App;
 using Gtk;
 using PritaRel.Config;
+using PritaRel.Graphics;
 using PritaRel.Tools;
 using UFE_PritaRel.Protocol;
 using UFE_PritaRel.USB;
@@ -11,7 +14,7 @@ using Xunit;
 
 namespace BelteVia.Tests
 {
-    /// <summary>The front end's housekeeping tab on the board stand-in; needs a display (xvfb-run).</summary>
+    /// <summary>The front end's housekeeping tab and monitoring on the board stand-in; needs a display (xvfb-run).</summary>
     public class FrontEndTests
     {
         [Fact]
@@ -62,6 +65,49 @@ namespace BelteVia.Tests
             finally
             {
                 UserInput.Current = l_saved;
+            }
+        }
+
+        [Fact]
+        public void Monitoring_starts_on_the_chosen_file_and_Cancel_starts_nothing()
+        {
+            Gtk.Application.Init();
+            string l_dir = Directory.CreateTempSubdirectory("beltevia").FullName, l_state = Path.Combine(l_dir, "state.txt");
+            File.WriteAllText(l_state, "0 data 20000001 10000001 30000005\n");
+            Environment.SetEnvironmentVariable("BELTEVIA_BOARD_STATE", l_state);
+            IUserInput l_saved = UserInput.Current;
+            try
+            {
+                Window l_main = (Window)Activator.CreateInstance(typeof(HouseKeepingTab).Assembly.GetType("BelteViaFrontEnd.App.MainWindow"));
+                MethodInfo l_startMonitoring = l_main.GetType().GetMethod("startMonitoring", BindingFlags.NonPublic | BindingFlags.Instance);
+                // Answers the Save chooser once it shows: Cancel when x_name is null.
+                void Choose(string x_name) => GLib.Timeout.Add(300, () =>
+                {
+                    FileChooserDialog l_dialog = Window.ListToplevels().OfType<FileChooserDialog>().First();
+                    if (x_name != null)
+                    {
+                        l_dialog.SetCurrentFolder(l_dir);
+                        l_dialog.CurrentName = x_name;
+                    }
+                    l_dialog.Respond(x_name == null ? ResponseType.Cancel : ResponseType.Accept);
+                    return false;
+                });
+
+                Choose(null);
+                l_startMonitoring.Invoke(l_main, null);
+                Assert.False(File.Exists(l_state + ".log"));
+                Assert.Empty(Window.ListToplevels().OfType<HistogramPlotWindow>());
+
+                Choose("mon.daq");
+                l_startMonitoring.Invoke(l_main, null);
+                Assert.Contains("board 0 Acquisition=Start " + Path.Combine(l_dir, "mon.daq"), File.ReadAllLines(l_state + ".log"));
+                Assert.Single(Window.ListToplevels().OfType<HistogramPlotWindow>()).Destroy();
+                l_main.Destroy();
+            }
+            finally
+            {
+                UserInput.Current = l_saved;
+                Environment.SetEnvironmentVariable("BELTEVIA_BOARD_STATE", null);
             }
         }
     }

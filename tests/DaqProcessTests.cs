@@ -74,10 +74,12 @@ namespace BelteVia.Tests
         public void DaqToCsv_SpillWordStandsBeforeItsGtrigsAndStartingWordNeedsALimit()
         {
             string l_daq = Daq("spills.daq", 0x20000007, 0x10000001, 0x30000064, 0x10000002, 0x300000C8, 0x20000008, 0x10000001, 0x3000012C);
+            // GTRIG;SPILL;HG0 of each row after the header.
+            IEnumerable<string> Rows() => File.ReadAllLines(Path.Combine(m_dir, "spills.csv")).Skip(1).Select(r => r.Substring(0, 7));
             new LibScripting(null).DaqToCsv(l_daq, 0, 2);
-            Assert.Equal(new[] { "1;7;100", "2;7;200", "1;8;300" }, File.ReadAllLines(Path.Combine(m_dir, "spills.csv")).Skip(1).Select(r => r.Substring(0, 7)));
+            Assert.Equal(new[] { "1;7;100", "2;7;200", "1;8;300" }, Rows());
             new LibScripting(null).DaqToCsv(l_daq, 3, 5);
-            Assert.Equal(new[] { "1;8;300" }, File.ReadAllLines(Path.Combine(m_dir, "spills.csv")).Skip(1).Select(r => r.Substring(0, 7)));
+            Assert.Equal(new[] { "1;8;300" }, Rows());
         }
 
         [Fact]

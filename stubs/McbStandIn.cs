@@ -11,7 +11,7 @@
  *   "b<XX>"  keeps XX as the beam DAQ pulse width
  *   "s00"    is answered (not echoed) with "s" and the spill counter as four hex digits
  * Characters that start no command are dropped, and a partial command followed by 200 ms of
- * silence is dropped unanswered (so a two-character "e7" sent for mode NONE times out).
+ * silence is dropped unanswered.
  */
 using System;
 using System.IO.Ports;

@@ -69,6 +69,33 @@ namespace BelteVia.Tests
         }
 
         [Fact]
+        public void Amplitude_conversion_reports_the_data_errors_it_finds()
+        {
+            Gtk.Application.Init();
+            string l_daq = Path.Combine(Directory.CreateTempSubdirectory("beltevia").FullName, "run.daq");
+            File.WriteAllBytes(l_daq, new uint[] { 0x10000001, 0x30100123, 0x70000000 }.SelectMany(BitConverter.GetBytes).ToArray());
+            IUserInput l_saved = UserInput.Current;
+            Type l_daqTools = typeof(HouseKeepingTab).Assembly.GetType("BelteViaFrontEnd.App.DaqTools");
+            string l_message = null;
+            Action<string> l_finished = x_message => l_message = x_message;
+            l_daqTools.GetEvent("ConversionFinished").AddEventHandler(null, l_finished);
+            try
+            {
+                Window l_main = (Window)Activator.CreateInstance(typeof(HouseKeepingTab).Assembly.GetType("BelteViaFrontEnd.App.MainWindow"));
+                AmplHistoPlot.ChannelsSelection l_channels = new AmplHistoPlot.ChannelsSelection(new uint[] { 1 }, new[] { true }, false, 96);
+                l_daqTools.GetMethod("DaqToPlotAmplitude").Invoke(null, new object[] { l_daq, l_channels, DaqProcess.AmplitudeId.HGAMPL, false, false, 0UL });
+                Assert.Equal("Data conversion completed but errors have been detected and reported into error files", l_message);
+                ((Window)l_daqTools.GetProperty("PlotWindow").GetValue(null)).Destroy();
+                l_main.Destroy();
+            }
+            finally
+            {
+                l_daqTools.GetEvent("ConversionFinished").RemoveEventHandler(null, l_finished);
+                UserInput.Current = l_saved;
+            }
+        }
+
+        [Fact]
         public void Monitoring_starts_on_the_chosen_file_and_Cancel_starts_nothing()
         {
             Gtk.Application.Init();

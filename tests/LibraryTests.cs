@@ -41,6 +41,8 @@ namespace BelteVia.Tests
         public LibraryTests()
         {
             UserInput.Current = m_userInput;
+            // No synchronisation context, as in the console program that calls the library.
+            System.Threading.SynchronizationContext.SetSynchronizationContext(null);
             File.WriteAllText(StateFile, ConsoleTests.State);
             m_link = new LibBoardLink(new DataTreeRoot(BoardDescription.Default), new BoardLibSettings(), x_usb => new Protocol(x_usb));
             m_link.OpenDevice(new UFE_USB(StateFile));
@@ -77,7 +79,13 @@ namespace BelteVia.Tests
             m_chain.TDMStartDaqs("0|1", Path.Combine(m_dir, "tdm.daq"), 0);
             System.Threading.Thread.Sleep(200);
             m_chain.TDMResetFifoOneBoard(1);
-            m_chain.TDMStopDaq();
+            // The chain's stop sequence waits while the main thread uses the link.
+            m_link.MainThread.RunOnMainThread(() =>
+            {
+                m_chain.TDMStopDaq();
+                System.Threading.Thread.Sleep(200);
+                Assert.Single(Log, l => l.EndsWith("Acquisition=Stop"));
+            }, false);
             System.Threading.Thread.Sleep(400);
             m_chain.FBWPrepareDaq(0, 1, 1, l_cfg, 0);
             m_chain.FBWStartDaq(0, 1, Path.Combine(m_dir, "fbw.daq"), 0, true, x_monitoring: true);

@@ -49,6 +49,8 @@ namespace BelteVia.Tests
             Assert.Equal(0x5F, m_standIn.ModeFlag);
             Assert.False(m_lib.MCBConfigure(l_port, 1));
             Assert.Equal(0x2F, m_standIn.ModeFlag);
+            Assert.False(m_lib.MCBConfigure(l_port, 0));
+            Assert.Equal(0x07, m_standIn.ModeFlag);
             Assert.False(m_lib.MCBReadout(l_port, true, true));
             Assert.True(m_standIn.ReadoutEn && m_standIn.GReset);
             Assert.False(m_lib.MCBReadout(l_port, false, false));
@@ -70,13 +72,21 @@ namespace BelteVia.Tests
         }
 
         [Fact]
-        public void ModeOutsideRangeGetsNoAnswerThenLineRecovers()
+        public void ReplyInPiecesIsReadWhole()
         {
-            SerialPort l_port = OpenWithStandIn();
-            InvalidOperationException l_error = Assert.Throws<InvalidOperationException>(() => m_lib.MCBConfigure(l_port, 7));
-            Assert.StartsWith("Timeout while reading serial Port", l_error.Message);
-            Assert.False(m_lib.MCBConfigure(l_port, 6));
-            Assert.Equal(0xCF, m_standIn.ModeFlag);
+            // Here the test is the board: it echoes "w05" in two pieces, the second after the
+            // library's 500 ms pause.
+            SerialPort l_port = m_port = m_lib.MCBOpenPort(m_dir + "/b");
+            SerialPort l_board = m_lib.MCBOpenPort(m_dir + "/a");
+            System.Threading.Tasks.Task.Run(() =>
+            {
+                Thread.Sleep(100);
+                l_board.Write("w");
+                Thread.Sleep(700);
+                l_board.Write("05");
+            });
+            Assert.False(LibBoardLink.MCBSetInternalDAQPulseWidth(l_port, 5));
+            l_board.Close();
         }
 
         [Fact]

@@ -419,13 +419,16 @@ namespace BelteVia.Lib
         /// </summary>
         void _TDMStopDaqOneBoard(byte x_boardId, byte x_usbBoardId)
         {
-            m_link.SetBoardId(x_boardId);
-            m_link.SetVariable("Board.DataReadoutParam.MCBReadoutEn", false);
-            m_link.SetVariable("Board.DataReadoutParam.MCBGreset", false);
-            // True for every board except the USB one, the same split used when the acquisition
-            // started.
-            m_link.SetVariable("Board.UsbParam.StartRequestOnly", x_boardId != x_usbBoardId);
-            m_link.StopAcquisition();
+            m_link.MainThread.RunOnMainThread(delegate ()
+            {
+                m_link.SetBoardId(x_boardId);
+                m_link.SetVariable("Board.DataReadoutParam.MCBReadoutEn", false);
+                m_link.SetVariable("Board.DataReadoutParam.MCBGreset", false);
+                // True for every board except the USB one, the same split used when the acquisition
+                // started.
+                m_link.SetVariable("Board.UsbParam.StartRequestOnly", x_boardId != x_usbBoardId);
+                m_link.StopAcquisition();
+            }, false);
             Thread.Sleep(10);
         }
         /*-------------------------------------------------------------------------------------------

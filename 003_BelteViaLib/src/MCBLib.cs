@@ -42,7 +42,9 @@ namespace BelteVia.Lib {
 
             try {
                 char[] rcv_buffer = new char[x_nb];
-                x_port.Read(rcv_buffer, 0, x_nb);
+                // A reply may arrive in pieces: read until x_nb characters are in.
+                for (int l_count = 0; l_count < x_nb; )
+                    l_count += x_port.Read(rcv_buffer, l_count, x_nb - l_count);
                 line = new string(rcv_buffer);
             } catch (TimeoutException) {
                 // Turning the timeout into InvalidOperationException lets callers catch one
@@ -79,9 +81,9 @@ namespace BelteVia.Lib {
                 case MCBDAQmodes.EXT_IN_NIM1: Mode_flag += 0x28 + 0xA0; break;
             }
 
-            // Every mode except NONE puts the flag at 0x2F or above, so "X" gives two hex digits
-            // and the command is three characters, matching the three-character echo read back.
-            string snd_command = "e" + Mode_flag.ToString("X");
+            // "X2" zero-pads to two digits, so NONE is sent as "e07" and the command is always
+            // three characters, matching the three-character echo read back.
+            string snd_command = "e" + Mode_flag.ToString("X2");
 
             try {
                 x_port.Write(snd_command);
@@ -171,10 +173,10 @@ namespace BelteVia.Lib {
 
             if (received.Length == 5) {
                 // The first received character is skipped, and the remaining four characters are
-                // parsed as hex, so the result is 0 to 65535. Convert accepts the "0x" prefix in
-                // base 16, and throws FormatException on non-hex characters.
-                string conv = "0x" + received.Substring(1);
-                spillnb = Convert.ToInt32(conv, 16);
+                // parsed as hex, so the result is 0 to 65535; a garbled reply gives -1.
+                string conv = received.Substring(1);
+                if (!int.TryParse(conv, System.Globalization.NumberStyles.AllowHexSpecifier, null, out spillnb))
+                    spillnb = -1;
             }
 
             return spillnb;

@@ -109,7 +109,7 @@ namespace BelteViaFrontEnd.App
         {
             // Same steps as DaqToPlotAmplitudeHistogram, except that the DaqProcess gets true as
             // its last constructor argument and the results go to handleEndMenuDaqToPlot as plot
-            // data. The output name still uses the '.AmplHisto' form.
+            // data. The output name uses '.Ampl', so it does not overwrite the histogram's.
             LibDaqTools.CheckAndRun(()=>
             {
                 if (!x_dontCheckExtension && string.IsNullOrEmpty(System.IO.Path.GetExtension(x_file)))
@@ -130,9 +130,9 @@ namespace BelteViaFrontEnd.App
 
                 string l_outputFile;
                 if (!x_channels.MultiChannel)
-                    l_outputFile = $"{System.IO.Path.ChangeExtension(x_file, ".AmplHisto")}.{x_amplitudeId}.CH{x_channels.Channels[0]}.csv";
+                    l_outputFile = $"{System.IO.Path.ChangeExtension(x_file, ".Ampl")}.{x_amplitudeId}.CH{x_channels.Channels[0]}.csv";
                 else
-                    l_outputFile = $"{System.IO.Path.ChangeExtension(x_file, ".AmplHisto")}.{x_amplitudeId}.ALL.csv";
+                    l_outputFile = $"{System.IO.Path.ChangeExtension(x_file, ".Ampl")}.{x_amplitudeId}.ALL.csv";
                 m_daqToCsv.DataOnly = true;
                 m_daqToCsv.startDaqToAmplitude(x_file, l_outputFile, handleEndMenuDaqToPlot, x_amplitudeId, x_channels, x_nbWordToRead, x_asynchronous);
             });
@@ -198,7 +198,11 @@ namespace BelteViaFrontEnd.App
                 l_plot.autoscaleX();
                 l_plot.autoscaleY();
                 l_plot.FileName = m_daqToCsv.FilenameIn;
-                l_plot.PlotType = m_daqToCsv.AmplitudeIdSelected.ToString();
+                // A time histogram is labelled with its edge type.
+                if (m_daqToCsv.AmplitudeIdSelected != DaqProcess.AmplitudeId.Edge)
+                    l_plot.PlotType = m_daqToCsv.AmplitudeIdSelected.ToString();
+                else
+                    l_plot.PlotType = m_daqToCsv.EdgeTypeSelected.ToString();
                 bool l_errors;
                 // l_errors reports data errors found during conversion; the window still opens,
                 // but the plot is flagged and the status message points to the error files.
@@ -271,6 +275,9 @@ namespace BelteViaFrontEnd.App
                 string outputError = m_daqToCsv.writeErrors(out l_errors);
                 if (outputError == null)
                 {
+                    l_plot.Errors = l_errors;
+                    if (l_errors)
+                        x_message = "Data conversion completed but errors have been detected and reported into error files";
                     MainThreadHandle.RunOnMainThread(() =>
                     {
                         PlotWindow = new PlotWindow(l_plot, LibDaqTools.UserInput, null, x_message, Colors, null, false);

@@ -219,7 +219,7 @@ namespace BelteVia.Lib
             // When all channels are selected, the single entry holds 0 and the all-channels flag
             // takes over.
             l_ch[0] = (UInt32)(l_allCh ? 0 : x_channels);
-            AmplHistoPlot.ChannelsSelection l_chsel = new AmplHistoPlot.ChannelsSelection(l_ch, l_act, l_allCh, (UInt32)LibDaqTools.NB_CHANNELS);
+            AmplHistoPlot.ChannelsSelection l_chsel = new AmplHistoPlot.ChannelsSelection(l_ch, l_act, l_allCh, LibDaqTools.NB_CHANNELS);
             DaqProcess.AmplitudeId l_aid = x_hg ? DaqProcess.AmplitudeId.HGAMPL : DaqProcess.AmplitudeId.LGAMPL;
             Sync.GuiCall(() => LibDaqTools.DaqToAmplitudeHistogram(x_filename, l_chsel, l_aid, false, false, x_nbWordToRead));
             Sync.Sleep(100, false);
@@ -372,7 +372,7 @@ namespace BelteVia.Lib
             Sync.GuiCall(() =>
             {
                 BoardLib.SetBoardId(x_id);
-                BoardLib.SetVariable("Board.DirectParam.ExtClkSel", (Boolean)true);
+                BoardLib.SetVariable("Board.DirectParam.ExtClkSel", true);
                 BoardLib.SetDirectParameters();
             });
             // There is a 10 ms pause between selecting the external clock and reading the lock
@@ -512,21 +512,21 @@ namespace BelteVia.Lib
                 // boards take clock and sync through the chain.
                 if (x_boardID == x_mcbBoardId) // MCB special case
                 {
-                    BoardLib.SetVariable("FPGA.GlobalControl.MCBClkEn", (Boolean)true);
-                    BoardLib.SetVariable("FPGA.GlobalControl.MCBSyncEn", (Boolean)true);
-                    BoardLib.SetVariable("FPGA.GlobalControl.MCBFSyncEn", (Boolean)true);
+                    BoardLib.SetVariable("FPGA.GlobalControl.MCBClkEn", true);
+                    BoardLib.SetVariable("FPGA.GlobalControl.MCBSyncEn", true);
+                    BoardLib.SetVariable("FPGA.GlobalControl.MCBFSyncEn", true);
                 }
-                BoardLib.SetVariable("Board.DirectParam.ExtClkSel", (Boolean)true);
+                BoardLib.SetVariable("Board.DirectParam.ExtClkSel", true);
                 BoardLib.SetVariable("Board.DirectParam.GlobalTrigEn", x_enableGtrig);
-                BoardLib.SetVariable("Board.DirectParam.ReadoutSigStartReset", (Boolean)true);
+                BoardLib.SetVariable("Board.DirectParam.ReadoutSigStartReset", true);
                 BoardLib.SetDirectParameters();
             });
             Sync.Sleep(10, false);
             Sync.GuiCall(() =>
             {
-                BoardLib.SetVariable("FPGA.GlobalControl.GbTDMEn", (Boolean)true);
-                BoardLib.SetVariable("FPGA.GlobalControl.SyncInReadoutEn", (Boolean)true);
-                BoardLib.SetVariable("FPGA.GlobalControl.ReadoutStopOnSyncRdEn", (Boolean)true);
+                BoardLib.SetVariable("FPGA.GlobalControl.GbTDMEn", true);
+                BoardLib.SetVariable("FPGA.GlobalControl.SyncInReadoutEn", true);
+                BoardLib.SetVariable("FPGA.GlobalControl.ReadoutStopOnSyncRdEn", true);
                 // When x_useConfigForReadoutEnableOnStartSignal is true, this register keeps
                 // whatever the config file set. When it is false, it is always forced to SyncRdEn.
                 if(!x_useConfigForReadoutEnableOnStartSignal) BoardLib.SetVariable("FPGA.GlobalControl.ReadoutEnableOnStartSignal", "SyncRdEn");
@@ -630,8 +630,8 @@ namespace BelteVia.Lib
                 BoardLib.SetBoardId(x_boardId);
                 // Both MCB flags are cleared on every board first. They end up true only when the
                 // USB board is also the MCB-synced board.
-                BoardLib.SetVariable("Board.DataReadoutParam.MCBGreset", (Boolean)false);
-                BoardLib.SetVariable("Board.DataReadoutParam.MCBReadoutEn", (Boolean)false);
+                BoardLib.SetVariable("Board.DataReadoutParam.MCBGreset", false);
+                BoardLib.SetVariable("Board.DataReadoutParam.MCBReadoutEn", false);
                 // Only the USB board writes the real data file and carries the stop action. All
                 // other boards get StartRequestOnly and a throwaway file name, so the chain is
                 // armed but only one board streams data.
@@ -642,15 +642,15 @@ namespace BelteVia.Lib
                     // every board started here.
                     if (x_boardId == x_mcbBoardId)
                     {
-                        BoardLib.SetVariable("Board.DataReadoutParam.MCBReadoutEn", (Boolean)true);
+                        BoardLib.SetVariable("Board.DataReadoutParam.MCBReadoutEn", true);
                         BoardLib.SetVariable("Board.DataReadoutParam.MCBGreset", x_mcbGreset);
                     }
-                    BoardLib.SetVariable("Board.UsbParam.StartRequestOnly", (Boolean)false);
+                    BoardLib.SetVariable("Board.UsbParam.StartRequestOnly", false);
                     BoardLib.StartAcquisitionWithStopAction(x_daqFileName, true, false, x_UDPreadout, x_onStopDaq);
                 }
                 else
                 {
-                    BoardLib.SetVariable("Board.UsbParam.StartRequestOnly", (Boolean)true);
+                    BoardLib.SetVariable("Board.UsbParam.StartRequestOnly", true);
                     // Non-USB boards never get UDP or a stop action. Their file name is a fixed
                     // path that only satisfies the start call.
                     BoardLib.StartAcquisitionWithStopAction("c:/dummy.daq", true, false, false, null);
@@ -700,11 +700,11 @@ namespace BelteVia.Lib
             Sync.GuiCall(() =>
             {
                 BoardLib.SetBoardId(x_boardId);
-                BoardLib.SetVariable("Board.DataReadoutParam.MCBReadoutEn", (Boolean)false);
-                BoardLib.SetVariable("Board.DataReadoutParam.MCBGreset", (Boolean)false);
+                BoardLib.SetVariable("Board.DataReadoutParam.MCBReadoutEn", false);
+                BoardLib.SetVariable("Board.DataReadoutParam.MCBGreset", false);
                 // The USB board is stopped with StartRequestOnly false and every other board with
                 // true, which mirrors how each was started in _TDMstartDaq.
-                BoardLib.SetVariable("Board.UsbParam.StartRequestOnly", x_boardId == x_usbBoardId ? (Boolean)false : (Boolean)true);
+                BoardLib.SetVariable("Board.UsbParam.StartRequestOnly", x_boardId != x_usbBoardId);
                 BoardLib.StopAcquisition();
             });
             Sync.Sleep(10, false);
@@ -715,11 +715,11 @@ namespace BelteVia.Lib
             Sync.GuiCall(() =>
             {
                 BoardLib.SetBoardId(x_boardId);
-                BoardLib.SetVariable("Board.DirectParam.L0FifoReset", (Boolean)true);
-                BoardLib.SetVariable("Board.DirectParam.L1FifoReset", (Boolean)true);
-                BoardLib.SetVariable("Board.DirectParam.L2FifoReset", (Boolean)true);
-                BoardLib.SetVariable("Board.DirectParam.FifoDataClear", (Boolean)true);
-                BoardLib.SetVariable("Board.DirectParam.ReadoutSigStartReset", (Boolean)true);
+                BoardLib.SetVariable("Board.DirectParam.L0FifoReset", true);
+                BoardLib.SetVariable("Board.DirectParam.L1FifoReset", true);
+                BoardLib.SetVariable("Board.DirectParam.L2FifoReset", true);
+                BoardLib.SetVariable("Board.DirectParam.FifoDataClear", true);
+                BoardLib.SetVariable("Board.DirectParam.ReadoutSigStartReset", true);
                 BoardLib.SetDirectParameters();
             });
             Sync.Sleep(20, false);
@@ -813,27 +813,27 @@ namespace BelteVia.Lib
                 x_beforeConfigure?.Invoke(x_boardId);
                 if (x_boardId == x_mcbBoardId) // MCB special case
                 {
-                    BoardLib.SetVariable("FPGA.GlobalControl.MCBClkEn", (Boolean)true);
-                    BoardLib.SetVariable("FPGA.GlobalControl.MCBSyncEn", (Boolean)true);
-                    BoardLib.SetVariable("FPGA.GlobalControl.MCBFSyncEn", (Boolean)true);
+                    BoardLib.SetVariable("FPGA.GlobalControl.MCBClkEn", true);
+                    BoardLib.SetVariable("FPGA.GlobalControl.MCBSyncEn", true);
+                    BoardLib.SetVariable("FPGA.GlobalControl.MCBFSyncEn", true);
                 }
-                BoardLib.SetVariable("Board.DirectParam.ExtClkSel", (Boolean)true);
+                BoardLib.SetVariable("Board.DirectParam.ExtClkSel", true);
                 BoardLib.SetVariable("Board.DirectParam.GlobalTrigEn", x_enableGtrig);
-                BoardLib.SetVariable("Board.DirectParam.ReadoutSigStartReset", (Boolean)true);
+                BoardLib.SetVariable("Board.DirectParam.ReadoutSigStartReset", true);
                 BoardLib.SetDirectParameters();
             });
             Sync.Sleep(10, false);
             Sync.GuiCall(() =>
             {
                 // TDM is always turned off in FBW mode, on every board.
-                BoardLib.SetVariable("FPGA.GlobalControl.GbTDMEn", (Boolean)false);
+                BoardLib.SetVariable("FPGA.GlobalControl.GbTDMEn", false);
                 if (x_boardId == x_fbwBoardId)
                 {
                     // The FBW board does not mux receive data, and it alone follows the spill and
                     // sync reset options.
-                    BoardLib.SetVariable("FPGA.GlobalControl.GbMuxRxEn", (Boolean)false);
-                    BoardLib.SetVariable("FPGA.GlobalControl.SyncInReadoutEn", (Boolean)true);
-                    BoardLib.SetVariable("FPGA.GlobalControl.ReadoutStopOnSyncRdEn", (Boolean)true);
+                    BoardLib.SetVariable("FPGA.GlobalControl.GbMuxRxEn", false);
+                    BoardLib.SetVariable("FPGA.GlobalControl.SyncInReadoutEn", true);
+                    BoardLib.SetVariable("FPGA.GlobalControl.ReadoutStopOnSyncRdEn", true);
                     BoardLib.SetVariable("FPGA.GlobalControl.ReadoutEnableOnStartSignal", "SyncRdEn");
                     BoardLib.SetVariable("FPGA.GlobalControl.SyncInGtrigOnlyOnSpill", x_enableGtrigOnlyOnSpill);
                     BoardLib.SetVariable("FPGA.GlobalControl.ReadoutEnableOnSpillGate", x_enableReadoutOnSpillGate);
@@ -845,9 +845,9 @@ namespace BelteVia.Lib
                 {
                     // Non-FBW boards forward data through GbMuxRxEn and always run with the spill
                     // gating off, whatever the caller passed.
-                    BoardLib.SetVariable("FPGA.GlobalControl.GbMuxRxEn", (Boolean)true);
-                    BoardLib.SetVariable("FPGA.GlobalControl.SyncInReadoutEn", (Boolean)true);
-                    BoardLib.SetVariable("FPGA.GlobalControl.ReadoutStopOnSyncRdEn", (Boolean)true);
+                    BoardLib.SetVariable("FPGA.GlobalControl.GbMuxRxEn", true);
+                    BoardLib.SetVariable("FPGA.GlobalControl.SyncInReadoutEn", true);
+                    BoardLib.SetVariable("FPGA.GlobalControl.ReadoutStopOnSyncRdEn", true);
                     BoardLib.SetVariable("FPGA.GlobalControl.ReadoutEnableOnStartSignal", "SyncRdEn");
                     BoardLib.SetVariable("FPGA.GlobalControl.SyncInGtrigOnlyOnSpill", false);
                     BoardLib.SetVariable("FPGA.GlobalControl.ReadoutEnableOnSpillGate", false);
@@ -904,9 +904,9 @@ namespace BelteVia.Lib
                 Sync.GuiCall(() =>
                 {
                     BoardLib.SetBoardId(x_fbwBoardId);
-                    BoardLib.SetVariable("Board.DataReadoutParam.MCBReadoutEn", (Boolean)false);
-                    BoardLib.SetVariable("Board.DataReadoutParam.MCBGreset", (Boolean)false);
-                    BoardLib.SetVariable("Board.UsbParam.StartRequestOnly", (Boolean)true);
+                    BoardLib.SetVariable("Board.DataReadoutParam.MCBReadoutEn", false);
+                    BoardLib.SetVariable("Board.DataReadoutParam.MCBGreset", false);
+                    BoardLib.SetVariable("Board.UsbParam.StartRequestOnly", true);
                     BoardLib.StartAcquisitionWithStopAction("c:/dummy.daq", true, false, false, null);
                 });
                 Sync.Sleep(100, false);
@@ -916,13 +916,13 @@ namespace BelteVia.Lib
                 BoardLib.SetBoardId(x_boardIdUsb);
                 if (x_boardIdUsb == x_mcbBoardId)
                 {
-                    BoardLib.SetVariable("Board.DataReadoutParam.MCBReadoutEn", (Boolean)true);
+                    BoardLib.SetVariable("Board.DataReadoutParam.MCBReadoutEn", true);
                     BoardLib.SetVariable("Board.DataReadoutParam.MCBGreset", x_mcbGreset);
                 }
-                BoardLib.SetVariable("Board.UsbParam.StartRequestOnly", (Boolean)false);
+                BoardLib.SetVariable("Board.UsbParam.StartRequestOnly", false);
                 // The stop action stops the FBW pair on a separate thread. x_monitoring is passed
                 // only here, for the USB board.
-                BoardLib.StartAcquisitionWithStopAction(x_daqFileName, true, x_monitoring, x_UDPreadout, new Action(() => Sync.ThreadCall(()=>_FBWStopDaq(x_boardIdUsb, x_fbwBoardId), true)));
+                BoardLib.StartAcquisitionWithStopAction(x_daqFileName, true, x_monitoring, x_UDPreadout, () => Sync.ThreadCall(()=>_FBWStopDaq(x_boardIdUsb, x_fbwBoardId), true));
             });
             Sync.Sleep(100, false);
 
@@ -956,10 +956,10 @@ namespace BelteVia.Lib
                 {
                     // The MCB flags are set here before the board ID is changed. In the USB-board
                     // block below they are set after selecting the board.
-                    BoardLib.SetVariable("Board.DataReadoutParam.MCBReadoutEn", (Boolean)false);
-                    BoardLib.SetVariable("Board.DataReadoutParam.MCBGreset", (Boolean)false);
+                    BoardLib.SetVariable("Board.DataReadoutParam.MCBReadoutEn", false);
+                    BoardLib.SetVariable("Board.DataReadoutParam.MCBGreset", false);
                     BoardLib.SetBoardId(x_fbwBoardId);
-                    BoardLib.SetVariable("Board.UsbParam.StartRequestOnly", (Boolean)true);
+                    BoardLib.SetVariable("Board.UsbParam.StartRequestOnly", true);
                     BoardLib.StopAcquisition();
                 });
                 Sync.Sleep(10, false);
@@ -967,19 +967,19 @@ namespace BelteVia.Lib
             Sync.GuiCall(() =>
             {
                 BoardLib.SetBoardId(x_boardIdUsb);
-                BoardLib.SetVariable("Board.DataReadoutParam.MCBReadoutEn", (Boolean)false);
-                BoardLib.SetVariable("Board.DataReadoutParam.MCBGreset", (Boolean)false);
-                BoardLib.SetVariable("Board.UsbParam.StartRequestOnly", (Boolean)false);
+                BoardLib.SetVariable("Board.DataReadoutParam.MCBReadoutEn", false);
+                BoardLib.SetVariable("Board.DataReadoutParam.MCBGreset", false);
+                BoardLib.SetVariable("Board.UsbParam.StartRequestOnly", false);
                 BoardLib.StopAcquisition();
             });
             Sync.Sleep(10, false);
             Sync.GuiCall(() =>
             {
-                BoardLib.SetVariable("Board.DirectParam.L0FifoReset", (Boolean)true);
-                BoardLib.SetVariable("Board.DirectParam.L1FifoReset", (Boolean)true);
-                BoardLib.SetVariable("Board.DirectParam.L2FifoReset", (Boolean)true);
-                BoardLib.SetVariable("Board.DirectParam.FifoDataClear", (Boolean)true);
-                BoardLib.SetVariable("Board.DirectParam.ReadoutSigStartReset", (Boolean)true);
+                BoardLib.SetVariable("Board.DirectParam.L0FifoReset", true);
+                BoardLib.SetVariable("Board.DirectParam.L1FifoReset", true);
+                BoardLib.SetVariable("Board.DirectParam.L2FifoReset", true);
+                BoardLib.SetVariable("Board.DirectParam.FifoDataClear", true);
+                BoardLib.SetVariable("Board.DirectParam.ReadoutSigStartReset", true);
                 // In these reset blocks the board is selected after the flags are set, and
                 // SetDirectParameters then applies them to the board chosen here.
                 BoardLib.SetBoardId(x_boardIdUsb);
@@ -990,11 +990,11 @@ namespace BelteVia.Lib
             {
                 Sync.GuiCall(() =>
                 {
-                    BoardLib.SetVariable("Board.DirectParam.L0FifoReset", (Boolean)true);
-                    BoardLib.SetVariable("Board.DirectParam.L1FifoReset", (Boolean)true);
-                    BoardLib.SetVariable("Board.DirectParam.L2FifoReset", (Boolean)true);
-                    BoardLib.SetVariable("Board.DirectParam.FifoDataClear", (Boolean)true);
-                    BoardLib.SetVariable("Board.DirectParam.ReadoutSigStartReset", (Boolean)true);
+                    BoardLib.SetVariable("Board.DirectParam.L0FifoReset", true);
+                    BoardLib.SetVariable("Board.DirectParam.L1FifoReset", true);
+                    BoardLib.SetVariable("Board.DirectParam.L2FifoReset", true);
+                    BoardLib.SetVariable("Board.DirectParam.FifoDataClear", true);
+                    BoardLib.SetVariable("Board.DirectParam.ReadoutSigStartReset", true);
                     BoardLib.SetBoardId(x_fbwBoardId);
                     BoardLib.SetDirectParameters();
                 });

@@ -109,18 +109,18 @@ namespace BelteVia.Lib {
         /// Throw InvalidOperationException if timeout
         /// </summary>
         static public bool MCBReadout(SerialPort x_port, bool x_readoutEn, bool x_greset, bool x_resetInternalSpillCnt = false) {
-            int a = 0;
+            int readout_flags = 0;
 
             if (x_readoutEn)
-                a += 1;
+                readout_flags += 1;
             if (x_greset)
-                a += 2;
+                readout_flags += 2;
 
-            int b = x_resetInternalSpillCnt ? 1 : 0;
+            int spillcnt_reset = x_resetInternalSpillCnt ? 1 : 0;
 
-            // a is 0 to 3 and b is 0 or 1, so each takes one hex digit. For example, starting
-            // readout and resetting the internal spill counter sends "r11".
-            string snd_command = "r" + b.ToString("X") + a.ToString("X");
+            // readout_flags is 0 to 3 and spillcnt_reset is 0 or 1, so each takes one hex digit.
+            // For example, starting readout and resetting the internal spill counter sends "r11".
+            string snd_command = "r" + spillcnt_reset.ToString("X") + readout_flags.ToString("X");
 
             x_port.Write(snd_command);
             System.Threading.Thread.Sleep(500);
